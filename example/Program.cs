@@ -54,7 +54,7 @@ Report("Pressed M, 2 s later");
 
 Rect mapRect = MapRect();
 Vector2Int pinBlock = new Vector2Int(PlayerBlock().x + 6, PlayerBlock().y + 4);
-Vector2 pinPoint = new Vector2(mapRect.x + (pinBlock.x + 0.5f) * mapRect.width / WorldWidth, mapRect.y + (WorldHeight - pinBlock.y) * mapRect.height / WorldHeight);
+Vector2 pinPoint = new Vector2(mapRect.x + pinBlock.x * mapRect.width / WorldWidth, mapRect.y + (WorldHeight - pinBlock.y) * mapRect.height / WorldHeight);
 EngineLoop.Queue(new UnityEngine.Event { type = EventType.MouseDown, button = 1, mousePosition = pinPoint });
 Run(1);
 Report($"Right-clicked the map at block {pinBlock}");
