@@ -52,7 +52,7 @@ Run(1, KeyCode.M);
 Run(119);
 Report("Pressed M, 2 s later");
 
-Rect mapRect = MapRect();
+Rect mapRect = MapDrawn().Rect;
 Vector2Int pinBlock = new Vector2Int(PlayerBlock().x + 6, PlayerBlock().y + 4);
 Vector2 pinPoint = new Vector2(mapRect.x + pinBlock.x * mapRect.width / WorldWidth, mapRect.y + (WorldHeight - pinBlock.y) * mapRect.height / WorldHeight);
 EngineLoop.Queue(new UnityEngine.Event { type = EventType.MouseDown, button = 1, mousePosition = pinPoint });
@@ -117,15 +117,14 @@ void Run(int frames, params KeyCode[] keys)
 
 DrawnTexture MapDrawn() => EngineLoop.Textures.FirstOrDefault(t => t.Texture is Texture2D tex && tex.width == WorldWidth && tex.height == WorldHeight);
 
-Rect MapRect() => MapDrawn().Rect;
-
 void Report(string step)
 {
     Console.WriteLine($"== {step} (player at block {PlayerBlock()})");
     foreach (DrawnText text in EngineLoop.Texts)
         Console.WriteLine($"   {(text.IsButton ? "button" : "label ")} {Regex.Replace(text.Text, "<[^>]*>", "")}");
-    mapTexture = (Texture2D)MapDrawn().Texture ?? mapTexture;
-    Console.WriteLine(MapDrawn().Texture != null ? $"   map texture drawn at {MapRect()}" : "   map texture not drawn");
+    DrawnTexture map = MapDrawn();
+    mapTexture = (Texture2D)map.Texture ?? mapTexture;
+    Console.WriteLine(map.Texture != null ? $"   map texture drawn at {map.Rect}" : "   map texture not drawn");
 }
 
 void PrintMap()
