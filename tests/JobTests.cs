@@ -196,14 +196,15 @@ namespace Solnorel.Tests
             Send(EventType.MouseDown, ScreenOf(60, 40), 1);
             DrawnTexture ring = EngineLoop.Textures.Single(t => t.Texture is Texture2D tex && tex.width == 128);
             Color32[] texels = ((Texture2D)ring.Texture).GetPixels32();
+            Color32 TexelUnder(Vector2 point) => texels[(int)((ring.Rect.yMax - point.y) / ring.Rect.height * 128f) * 128 + (int)((point.x - ring.Rect.x) / ring.Rect.width * 128f)];
+            Assert.True(Same(TexelUnder(Dots(SelfColor, 7f).Single().Rect.center), Color.HSVToRGB(0.35f, 0.92f, 1f), 12));
             foreach (float degrees in new[] { 40f, 135f, 250f, 310f })
             {
                 Vector2 click = ring.Rect.center + new Vector2(Mathf.Cos(degrees / Mathf.Rad2Deg), Mathf.Sin(degrees / Mathf.Rad2Deg)) * 31f;
                 Send(EventType.MouseDown, click);
                 float hue = SolnorelPlugin.PlayerHue.Value;
                 Assert.Equal(degrees / 360.0, hue, 0.001);
-                int tx = (int)((click.x - ring.Rect.x) / ring.Rect.width * 128f), ty = (int)((ring.Rect.yMax - click.y) / ring.Rect.height * 128f);
-                Assert.True(Same(texels[ty * 128 + tx], Color.HSVToRGB(hue, 0.92f, 1f), 12));
+                Assert.True(Same(TexelUnder(click), Color.HSVToRGB(hue, 0.92f, 1f), 12));
                 Assert.Single(Dots(SelfColor, 8f));
                 Assert.Single(Dots(PinColor, 8f));
             }
