@@ -651,10 +651,10 @@ namespace Solnorel
 
             if (frameExpand > 0.01f)
             {
-                float curW = bigBounds.width * frameExpand; Rect exact = new Rect(center.x - curW * 0.5f, bigBounds.y, curW, bigBounds.height);
-                DrawStylizedFrame(exact, true);
-                GUI.color = new Color(0.05f, 0.06f, 0.08f, 0.96f); GUI.DrawTexture(exact, _dotTex); GUI.color = Color.white;
-                GUI.BeginGroup(exact);
+                float curW = bigBounds.width * frameExpand; Rect frameRect = new Rect(center.x - curW * 0.5f, bigBounds.y, curW, bigBounds.height);
+                DrawStylizedFrame(frameRect, true);
+                GUI.color = new Color(0.05f, 0.06f, 0.08f, 0.96f); GUI.DrawTexture(frameRect, _dotTex); GUI.color = Color.white;
+                GUI.BeginGroup(frameRect);
                 // The content keeps its full width and is shifted left, so the growing clip group
                 // uncovers the map from the centre instead of stretching it.
                 float relX = -(bigBounds.width - curW) * 0.5f;
@@ -671,18 +671,18 @@ namespace Solnorel
                 if (_bigMapAnim < 0.29f && _texEyeOpen != null)
                 {
                     float step = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(_bigMapAnim / 0.14f));
-                    float g_scale = Mathf.Lerp(0.7f, 1.12f, step);
-                    float g_w = 460f * g_scale, g_h = 332f * g_scale;
+                    float eyeScale = Mathf.Lerp(0.7f, 1.12f, step);
+                    float eyeW = 460f * eyeScale, eyeH = 332f * eyeScale;
                     GUI.color = new Color(1, 1, 1, step);
-                    GUI.DrawTexture(new Rect(center.x - g_w * 0.5f, center.y - g_h * 0.5f, g_w, g_h), _texEyeOpen);
+                    GUI.DrawTexture(new Rect(center.x - eyeW * 0.5f, center.y - eyeH * 0.5f, eyeW, eyeH), _texEyeOpen);
                     GUI.color = Color.white;
                 }
                 else if (_bigMapAnim >= 0.28f && _bigMapAnim < 0.48f && _texEyeClosed != null)
                 {
                     float step = 1f - Mathf.Clamp01((_bigMapAnim - 0.40f) / 0.08f);
-                    float g_w = 535f, g_h = 385f;
+                    float eyeW = 535f, eyeH = 385f;
                     GUI.color = new Color(1, 1, 1, step);
-                    GUI.DrawTexture(new Rect(center.x - g_w * 0.5f, center.y - g_h * 0.5f, g_w, g_h), _texEyeClosed);
+                    GUI.DrawTexture(new Rect(center.x - eyeW * 0.5f, center.y - eyeH * 0.5f, eyeW, eyeH), _texEyeClosed);
                     GUI.color = Color.white;
                 }
             }
@@ -696,13 +696,13 @@ namespace Solnorel
                 // The hand slides in over 0.42–0.60, taps once over 0.60–0.66 with a sine bob and
                 // glow, and slides off over 0.66–1.0.
                 if (_bigMapAnim < 0.60f) { float slide = Mathf.SmoothStep(0f, 1f, (_bigMapAnim - 0.42f) / 0.18f); cx = Mathf.Lerp(-drawW * 0.4f, center.x - 16f, slide); }
-                else if (_bigMapAnim < 0.66f) { float icon = Mathf.Sin((_bigMapAnim - 0.60f) / 0.06f * Mathf.PI); cx = center.x - 6f + icon * 18f; bob = icon; }
+                else if (_bigMapAnim < 0.66f) { float tap = Mathf.Sin((_bigMapAnim - 0.60f) / 0.06f * Mathf.PI); cx = center.x - 6f + tap * 18f; bob = tap; }
                 else { float exit = Mathf.SmoothStep(0f, 1f, (_bigMapAnim - 0.66f) / 0.34f); cx = Mathf.Lerp(center.x - 10f, -drawW - 60f, exit); }
                 basePY = sh - targetH + 18f - bob * 20f;
                 if (bob > 0.05f)
                 {
-                    float sh_s = 240f * bob; GUI.color = new Color(1, 0.95f, 0.75f, bob * 0.55f);
-                    GUI.DrawTexture(new Rect(center.x - sh_s * 0.5f, center.y - sh_s * 0.5f, sh_s, sh_s), _dotTex); GUI.color = Color.white;
+                    float glowSize = 240f * bob; GUI.color = new Color(1, 0.95f, 0.75f, bob * 0.55f);
+                    GUI.DrawTexture(new Rect(center.x - glowSize * 0.5f, center.y - glowSize * 0.5f, glowSize, glowSize), _dotTex); GUI.color = Color.white;
                 }
                 Rect r = new Rect(cx - drawW * 0.68f, basePY, drawW, targetH);
                 GUI.DrawTexture(r, _texHand);
@@ -811,19 +811,19 @@ namespace Solnorel
 
             GUI.BeginGroup(mapArea);
             GUI.DrawTexture(new Rect(drawX, drawY, totalW, totalH), _mapTex);
-            Vector2 mBlock = new Vector2(drawX + _playerBlockPos.x * _bigMapZoom, drawY + (_h - _playerBlockPos.y) * _bigMapZoom);
+            Vector2 playerPoint = new Vector2(drawX + _playerBlockPos.x * _bigMapZoom, drawY + (_h - _playerBlockPos.y) * _bigMapZoom);
 
             foreach (var p in _pulses)
             {
                 float screenRad = p.MaxRadius * p.Progress * _bigMapZoom;
                 Color c = CurrentSelfColor; c.a = (1f - p.Progress) * (p.IsBark ? 0.85f : 0.45f);
-                DrawCircleOutline(mBlock, screenRad, c, p.IsBark ? 2.5f : 1.4f);
+                DrawCircleOutline(playerPoint, screenRad, c, p.IsBark ? 2.5f : 1.4f);
             }
             foreach (var ray in _echoRays)
             {
                 Vector2 targetS = new Vector2(drawX + ray.Target.x * _bigMapZoom, drawY + (_h - ray.Target.y) * _bigMapZoom);
                 Color c = CurrentSelfColor; c.a = ray.Alpha * 0.8f;
-                DrawLine(mBlock, targetS, c, 1.3f);
+                DrawLine(playerPoint, targetS, c, 1.3f);
             }
 
             Color oppCol = CurrentOppositePinColor;
@@ -839,7 +839,7 @@ namespace Solnorel
                 float px = drawX + o.x * _bigMapZoom, py = drawY + (_h - o.y) * _bigMapZoom;
                 GUI.DrawTexture(new Rect(px - 4f, py - 4f, 8f, 8f), _dotTex);
             }
-            GUI.color = CurrentSelfColor; GUI.DrawTexture(new Rect(mBlock.x - 4f, mBlock.y - 4f, 8f, 8f), _dotTex);
+            GUI.color = CurrentSelfColor; GUI.DrawTexture(new Rect(playerPoint.x - 4f, playerPoint.y - 4f, 8f, 8f), _dotTex);
             GUI.color = Color.white; GUI.EndGroup();
             DrawCornerKnobs(mapArea, interactive);
 
