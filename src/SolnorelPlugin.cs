@@ -169,8 +169,7 @@ namespace Solnorel
 
                     // The angle is wrapped into 0..1 to use directly as hue.
                     float angle = Mathf.Repeat(Mathf.Atan2(-dy, dx) / (2f * Mathf.PI), 1f);
-                    Color col = Color.HSVToRGB(angle, 0.92f, 1f);
-                    pixels[y * size + x] = (Color32)col;
+                    pixels[y * size + x] = Color.HSVToRGB(angle, 0.92f, 1f);
                 }
             }
             tex.SetPixels32(pixels);
